@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Diagnostics;
-using System.Windows.Forms;
 using System.Security.Principal;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -35,7 +34,7 @@ namespace SelroLia
                 // "F" at the end.
                 varglobal.status = "C";
                 varglobal.ini.IniWriteValue("STATUS", "Status", varglobal.status);
-                varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHmmss"));
+                varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHHmmss"));
                 // The accounts are split only on commas, so any spaces are kept in the mailbox
                 // names. An empty string gives one empty name.
                 varglobal.toexport = accounts.Split(',');

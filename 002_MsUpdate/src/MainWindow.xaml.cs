@@ -24,7 +24,7 @@ namespace MsUpdate
         List<Model.Atualizacao> lista;
 
         int versaoServidor;
-        int versaoAtual
+        internal int versaoAtual
         {
             get
             {

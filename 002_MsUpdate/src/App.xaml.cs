@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace MsUpdate
+{
+    /// <summary>
+    /// Lógica interna para App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
