@@ -14,7 +14,7 @@ namespace SelroLia
         // The polling loop and the script's thread write at the same time.
         private static readonly object blocco = new object();
 
-        public string path;
+        private string path;
 
         public IniFile(string INIPath)
         {
