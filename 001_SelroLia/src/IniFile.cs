@@ -36,18 +36,17 @@ namespace SelroLia
                 else
                 {
                     // Fine della sezione: prossima sezione o fine file, senza le righe vuote
-                    int fine = sezione + 1;
                     int ultima = sezione;
                     int chiave = -1;
-                    for (; fine < righe.Count && !righe[fine].TrimStart().StartsWith("["); fine++)
+                    for (int i = sezione + 1; i < righe.Count && !righe[i].TrimStart().StartsWith("["); i++)
                     {
-                        if (righe[fine].Trim() != "")
+                        if (righe[i].Trim() != "")
                         {
-                            ultima = fine;
+                            ultima = i;
                         }
-                        if (chiave < 0 && IsKey(righe[fine], Key))
+                        if (chiave < 0 && IsKey(righe[i], Key))
                         {
-                            chiave = fine;
+                            chiave = i;
                         }
                     }
                     if (chiave >= 0)
