@@ -68,13 +68,13 @@ namespace SelroLia
                 foreach (char c in password) pwd.AppendChar(c);
                 System.Management.Automation.PSCredential credenziali = new System.Management.Automation.PSCredential(username, pwd);
 
-                Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
+                using Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
 
                 runspace.Open();
 
                 Utility.log("Creazione e apertura Runspace");
 
-                PowerShell shell = PowerShell.Create();
+                using PowerShell shell = PowerShell.Create();
 
                 shell.Runspace = runspace;
 
@@ -142,6 +142,7 @@ namespace SelroLia
                 + Environment.NewLine + "if ($ExportStats.Status.value -eq \"Failed\" -or $ExportStats.Status.value -eq \"Suspended\" -or $ExportStats.Status.value -eq \"AutoSuspended\") {$flagErr = $True}}"
                 + Environment.NewLine + "[SelroLia.varglobal]::statusflag = $FALSE"
                 + Environment.NewLine + "if (test-path (\"$exportdest\\$($multiexport).pst\")) {[SelroLia.varglobal]::exportsize[0] = (get-item \"$exportdest\\$($multiexport).pst\").length} else {[SelroLia.varglobal]::exportsize[0] = \"NOT_FOUND\"}"
+                + Environment.NewLine + "if ($flagErr) {[SelroLia.varglobal]::flagfail = $TRUE; [SelroLia.varglobal]::flagged = @($ExportStats.name); [SelroLia.varglobal]::failerror = @(\"$($ExportStats.Message)\")}"
                 + Environment.NewLine + "Remove-PSSession $Sm}" +
                  Environment.NewLine + "else {"
                  + Environment.NewLine + "$max = 100"
@@ -163,7 +164,7 @@ namespace SelroLia
                 + Environment.NewLine
                 + "[SelroLia.varglobal]::statusflag = $FALSE"
                 + Environment.NewLine + "for($j=0 ;$j -lt $dim; $j++) {if (test-path (\"$exportdest\\$($multiexport[$j]).pst\")) {[SelroLia.varglobal]::exportsize[$j] = (get-item \"$exportdest\\$($multiexport[$j]).pst\").length} else {[SelroLia.varglobal]::exportsize[$j] = \"NOT_FOUND\"}}"
-                 + Environment.NewLine + "if ($flagErr) {[SelroLia.varglobal]::flagfail = $TRUE; $FailedExportStats = (Get-MailboxExportRequest -Status Failed | Get-MailboxExportRequestStatistics); [SelroLia.varglobal]::flagged = @(); [SelroLia.varglobal]::failerror = @(); for ($i=0;$i -lt $FailedExportStats.count ;$i++){[SelroLia.varglobal]::flagged += @($FailedExportStats.name[$i]);[SelroLia.varglobal]::failerror +=@($FailedExportStats.Message[$i].ToString())}}" + Environment.NewLine + "Remove-PSSession $Sm -ErrorAction stop}}"
+                 + Environment.NewLine + "if ($flagErr) {[SelroLia.varglobal]::flagfail = $TRUE; $FailedExportStats = @(Get-MailboxExportRequest -Status Failed | Get-MailboxExportRequestStatistics); [SelroLia.varglobal]::flagged = @(); [SelroLia.varglobal]::failerror = @(); for ($i=0;$i -lt $FailedExportStats.count ;$i++){[SelroLia.varglobal]::flagged += @($FailedExportStats.name[$i]);[SelroLia.varglobal]::failerror +=@($FailedExportStats.Message[$i].ToString())}}" + Environment.NewLine + "Remove-PSSession $Sm -ErrorAction stop}}"
 
                 + Environment.NewLine + "catch {\"ERRORE\"; [SelroLia.varglobal]::statusflag = $FALSE; $Err = ($Error | select -unique); $ErrN = $Err.Count;" 
                 + Environment.NewLine + "$cat=new-object string[] $ErrN; $act=new-object string[] $ErrN; $Reas=new-object string[] $ErrN;$TargetN=new-object string[] $ErrN; $TargetT=new-object string[] $ErrN;$invkInfo=new-object string[] $ErrN; $ExceptMess=new-object string[] $ErrN;"
@@ -203,6 +204,8 @@ namespace SelroLia
                 bool setopt = true;
                 bool abortcall = false;
                 varglobal.abortcalled = false;
+                String tempstatesess = varglobal.statesess;
+                String tempsessavail = varglobal.sessavail;
                
            
                 // This loop polls continuously while the script runs. Each pass rereads the ini
@@ -244,9 +247,8 @@ namespace SelroLia
                             Utility.log("DISPONIBILITA' SESSIONE: " + varglobal.sessavail);
                         }
 
-                        String tempstatesess = varglobal.statesess;
-                        String tempsessavail = varglobal.sessavail;
-
+                        // The copies hold the values of the previous pass, so a change is logged on the
+                        // next pass.
                         if (varglobal.statesess == tempstatesess && varglobal.sessavail == tempsessavail)
                         {
                             varglobal.check = false;
@@ -255,6 +257,8 @@ namespace SelroLia
                         {
                             varglobal.check = true;
                         }
+                        tempstatesess = varglobal.statesess;
+                        tempsessavail = varglobal.sessavail;
 
                     }
 

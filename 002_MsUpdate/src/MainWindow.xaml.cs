@@ -257,15 +257,15 @@ namespace MsUpdate
                                 }
                                 else
                                 {
-                                    var pasta = pathLocal + file.Caminho + file.Nome.Replace(".zip", "");
+                                    var pasta = pathLocal + file.Caminho + "/" + file.Nome.Replace(".zip", "");
                                     if (!Directory.Exists(pasta))
                                     {
                                         Directory.CreateDirectory(pasta);
                                     }
 
-                                    if (File.Exists($"{pathLocal}HistoricoVersoes/{update.Versao - 1}/{file.Nome}"))
+                                    if (Directory.Exists($"{pathLocal}HistoricoVersoes/{update.Versao - 1}/{file.Nome}"))
                                     {
-                                        File.Delete($"{pathLocal}HistoricoVersoes/{update.Versao - 1}/{file.Nome}");
+                                        Directory.Delete($"{pathLocal}HistoricoVersoes/{update.Versao - 1}/{file.Nome}", true);
                                     }
 
                                     CopiarDiretorio(pasta, $"{pathLocal}HistoricoVersoes/{update.Versao - 1}/{file.Nome}", true);
