@@ -59,14 +59,12 @@ namespace SelroLia
                     varglobal.exportsize[i] = "0";
                 }
 
-                string username = user;
-                string password = pass;
                 string connectionURL = @"http://" + nomeserver + "." + nomedominio + @"/powershell";
                 
 
                 System.Security.SecureString pwd = new System.Security.SecureString();
-                foreach (char c in password) pwd.AppendChar(c);
-                System.Management.Automation.PSCredential credenziali = new System.Management.Automation.PSCredential(username, pwd);
+                foreach (char c in pass) pwd.AppendChar(c);
+                System.Management.Automation.PSCredential credenziali = new System.Management.Automation.PSCredential(user, pwd);
 
                 using Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
 
